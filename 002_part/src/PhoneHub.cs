@@ -32,7 +32,7 @@ internal sealed class PhoneHub : IDisposable
     /// the list holds this many entries.
     /// </summary>
     private const int MaxJobs = 100;
-    private const string Media = "*.mp4;*.m4v;*.mov;*.webm;*.mkv;*.avi;*.wmv;*.ogv;*.mp3;*.m4a;*.wav;*.aac;*.ogg;*.opus;*.flac;*.weba";
+    internal const string Media = "*.mp4;*.m4v;*.mov;*.webm;*.mkv;*.avi;*.wmv;*.ogv;*.mp3;*.m4a;*.wav;*.aac;*.ogg;*.opus;*.flac;*.weba";
     /// <summary>
     /// Turns the dialog filter into dotted extensions, for example "*.mp4" into ".mp4", so IsMedia
     /// can compare them with Path.GetExtension results.
@@ -596,7 +596,7 @@ internal sealed class PhoneHub : IDisposable
             }
         }
     }
-    private static bool IsMedia(string name)
+    internal static bool IsMedia(string name)
     {
         // Matching ignores case; a name without an extension yields an empty string, which is
         // never listed.
