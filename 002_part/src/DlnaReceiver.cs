@@ -17,7 +17,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -119,12 +118,6 @@ internal sealed class DlnaReceiver : IDisposable {
     if (!Guid.TryParseExact(value, "D", out id)) { Directory.CreateDirectory(folder); value = Guid.NewGuid().ToString(); File.WriteAllText(path, value, Encoding.ASCII); }
     return value;
   }
-  private static string Token() {
-    byte[] bytes = new byte[18];
-    using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
-    return Convert.ToBase64String(bytes).Replace('+', '-').Replace('/', '_');
-  }
-
   /// <summary>Caller holds gate; a failure leaves both ports closed and its reason in message.</summary>
   private void Start(string displayName) {
     if (server != null) return;
@@ -308,7 +301,7 @@ internal sealed class DlnaReceiver : IDisposable {
           Uri target;
           if (!Uri.TryCreate(arg("CurrentURI"), UriKind.Absolute, out target) || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps)) { error = 402; break; }
           // A fresh token per load, so the page's earlier cast URL stops working.
-          source = target; metadata = arg("CurrentURIMetaData"); token = Token();
+          source = target; metadata = arg("CurrentURIMetaData"); token = PhoneHub.Token();
           Emit(new { kind = "load", url = Cast + token, title = Title(metadata) });
           break;
         case "Play": case "Pause": case "Stop": Emit(new { kind = action.ToLowerInvariant() }); break;

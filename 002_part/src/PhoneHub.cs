@@ -161,7 +161,7 @@ internal sealed class PhoneHub : IDisposable
         // Created stopped: Start switches on one-second ticks and Stop switches them off.
         timer = new System.Threading.Timer(Tick, null, Timeout.Infinite, Timeout.Infinite);
     }
-    private static string Token()
+    internal static string Token()
     {
         // 18 bytes encode to exactly 24 base64 characters with no padding, and swapping '+' and
         // '/' keeps the token usable in URLs and cookies.
