@@ -191,6 +191,9 @@ H.receive = () => act('receiver', 'start', saved());
 const AIR = { idle: '未开启', starting: '正在启动', ready: '等待连接', connecting: '正在连接', streaming: '正在投屏', stopping: '正在停止', error: '出错' };
 const FIREWALL = { unknown: '未确认', checking: '正在检查…', allowed: '已允许', needed: '需要允许' };
 H.airplay = v => {
+  // Senders register only while the receiver runs, and removal waits for its stop: a new state,
+  // or a PIN shown or answered, asks for the paired list again.
+  const changed = v.state !== air.state || !v.pin !== !air.pin;
   air = v;
   $('r-state').textContent = AIR[v.state] || v.state;
   $('r-state').className = 'badge ' + v.state;
@@ -210,6 +213,7 @@ H.airplay = v => {
   enable({ 'r-start': !running(), 'r-stop': running() && v.state !== 'stopping', 'r-restart': running() && v.state !== 'stopping',
     'r-show': v.video, 'r-hide': v.video && !v.privacy, 'r-firewall': v.address && v.firewall !== 'checking' });
   $('paired-note').textContent = running() ? '停止接收后才能移除设备。' : '';
+  if (changed) send('paired:sync');
 };
 H.paired = v => {
   const list = $('paired');
