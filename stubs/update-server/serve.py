@@ -1,24 +1,18 @@
 #!/usr/bin/env python3
 """Stand-in for the release source of the update client (GitHub Releases).
 
-Usage: python3 stubs/update-server/serve.py FOLDER PACKAGE.zip VERSION NOTES [--port N]
+Usage: python3 stubs/update-server/serve.py FOLDER PACKAGE.zip VERSION NOTES
 
 Copies PACKAGE.zip into FOLDER as AirView-<VERSION>-Win11-x64.zip, writes the signed latest.json
-beside it and serves FOLDER on 127.0.0.1 (port 0, the default, picks a free one). The first line
+beside it and serves FOLDER on 127.0.0.1 at a free port. The first line
 printed is the manifest address to give update:configure as its source. The signature is made by
 the openssl command with private-key.pem beside this script, the private half of update-key.xml.
 """
 import base64, functools, hashlib, http.server, json, os, shutil, subprocess, sys
 
-args = sys.argv[1:]
-port = 0
-if "--port" in args:
-    i = args.index("--port")
-    port = int(args[i + 1])
-    del args[i:i + 2]
-if len(args) != 4:
+if len(sys.argv) != 5:
     sys.exit(__doc__)
-folder, package, version, notes = args
+folder, package, version, notes = sys.argv[1:]
 name = "AirView-%s-Win11-x64.zip" % version
 target = os.path.join(folder, name)
 os.makedirs(folder, exist_ok=True)
@@ -37,6 +31,6 @@ with open(os.path.join(folder, "latest.json"), "w") as f:
     json.dump({"payload": base64.b64encode(payload).decode(),
                "signature": base64.b64encode(signature).decode()}, f)
 server = http.server.ThreadingHTTPServer(
-    ("127.0.0.1", port), functools.partial(http.server.SimpleHTTPRequestHandler, directory=folder))
+    ("127.0.0.1", 0), functools.partial(http.server.SimpleHTTPRequestHandler, directory=folder))
 print("http://127.0.0.1:%d/latest.json" % server.server_address[1], flush=True)
 server.serve_forever()

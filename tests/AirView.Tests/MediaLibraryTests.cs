@@ -43,6 +43,9 @@ public class MediaLibraryTests {
       app.Send(Add(Path.Combine(app.Home, "gone.mp4")));
       app.Send(Add(Media(app.Home, "notes.txt", 10)));
       app.Send("library:sync");
+      // Each add is answered too: the third library message answers the sync, after both adds.
+      app.Message("library");
+      app.Message("library");
       Assert.Empty(Items(app.Message("library")));
     }
   }
