@@ -264,8 +264,8 @@ internal sealed class AirPlayReceiver : IDisposable {
                 if (width == newWidth && height == newHeight) return;
                 width = newWidth; height = newHeight; if (video) { Publish(); Arrange(false); }
                 break;
-            // DENIED returns to ready with an explanation. IDLE clears the denied flag and the
-            // message.
+            // DENIED returns to ready with an explanation. IDLE, as when the refused sender leaves,
+            // keeps it: only a new PIN, AUTH or start clears the denied flag.
             case "DENIED": case "IDLE": if (parts[1] == "DENIED") denied = true; SetState("ready", denied ? "新设备未获允许。如需配对，请修改连接验证设置后重新开启。" : ""); break;
         }
     }

@@ -77,8 +77,7 @@ static class Program {
           else if (line.StartsWith("VIDEO ", StringComparison.Ordinal)) { Say("VIDEO"); Say("SIZE " + line.Substring(6)); }
           else if (line == "AUDIO") Say("AUDIO");
       } catch (IOException) { }
-      // A denied sender leaves the denied message standing.
-      if (allowed) Say("IDLE");
+      Say("IDLE");
     }
   }
 }
