@@ -4,23 +4,20 @@
  * name embeds the program path has its pipe-separated fields compared with the rule.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 internal static partial class LanFirewall
 {
-    private static bool IsAutomaticBlock(LanFirewall.Scope scope, dynamic rule)
+    private static bool IsAutomaticBlock(Scope scope, dynamic rule)
     {
         // Only a rule with a specific protocol, exactly the scope's profile and no grouping can
         // qualify.
         if (!Broad(rule) || rule.Protocol == Any || rule.Profiles != scope.Profile || !string.IsNullOrEmpty(rule.Grouping))
             return false;
 
-        string queryUser = rule.Protocol == 6 ? "TCP Query User" : "UDP Query User";
-        string profile = scope.Profile == 4 ? "Public" : "Private";
+        string queryUser = rule.Protocol == Tcp ? "TCP Query User" : "UDP Query User";
+        string profile = scope.Profile == Public ? "Public" : "Private";
 
         using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PolicyKey))
         {
@@ -60,7 +57,7 @@ internal static partial class LanFirewall
             }
         }
 
-        // Reached when the key is absent or no value matches all eight fields.
+        // Reached when no value matches all eight fields.
         return false;
     }
 }

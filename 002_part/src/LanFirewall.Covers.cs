@@ -2,7 +2,6 @@
  * Reports, as a bit mask, which of the app's ports a firewall rule already admits; bit i stands
  * for scope.Ports[i], and any mismatch gives zero.
  */
-using System;
 
 internal static partial class LanFirewall
 {
@@ -14,7 +13,7 @@ internal static partial class LanFirewall
             // any other covers bits 1 and 2.
             if (rule.Protocol == Any)
                 return 7;
-            if (rule.Protocol == 6)
+            if (rule.Protocol == Tcp)
                 return 1;
             return 6;
         }
@@ -32,7 +31,7 @@ internal static partial class LanFirewall
         {
             // Port 0 needs a TCP rule and later ports need UDP; a rule that matches port 2 returns
             // 4.
-            if (rule.Protocol != (i == 0 ? 6 : Udp) || rule.LocalPorts != scope.Ports[i])
+            if (rule.Protocol != (i == 0 ? Tcp : Udp) || rule.LocalPorts != scope.Ports[i])
                 continue;
             // Removing the host masks lets single addresses compare equal to the expected
             // destination list.

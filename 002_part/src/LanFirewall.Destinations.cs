@@ -2,7 +2,6 @@
  * Builds a rule's comma-separated destination list: the scope's address, sometimes followed by one
  * multicast address.
  */
-using System.Security.Principal;
 
 internal static partial class LanFirewall
 {

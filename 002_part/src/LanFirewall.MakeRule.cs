@@ -3,7 +3,6 @@
  * port otherwise, and returns it.
  */
 using System;
-using System.Net.Sockets;
 
 static partial class LanFirewall
 {
@@ -15,15 +14,14 @@ static partial class LanFirewall
         rule.Name = "AirView 悦投 · " + (index == 0 ? "TCP " : "UDP ") + scope.Ports[index] + " · " + Guid.NewGuid().ToString("N").Substring(0, 12);
         rule.Grouping = Group;
         rule.ApplicationName = scope.Program;
-        // ProtocolType.Tcp casts to 6, the IANA protocol number the rule expects.
-        rule.Protocol = index == 0 ? (int)ProtocolType.Tcp : Udp;
+        rule.Protocol = index == 0 ? Tcp : Udp;
         rule.LocalPorts = scope.Ports[index];
         rule.LocalAddresses = Destinations(scope, index);
         rule.RemoteAddresses = scope.Subnet;
         rule.Interfaces = new object[] { scope.Adapter };
         rule.Profiles = scope.Profile;
-        rule.Direction = 1;
-        rule.Action = 1;
+        rule.Direction = Inbound;
+        rule.Action = Allow;
         rule.EdgeTraversal = false;
         rule.Enabled = true;
         return rule;

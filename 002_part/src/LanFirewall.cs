@@ -8,14 +8,12 @@
  */
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 internal static partial class LanFirewall
@@ -48,17 +46,13 @@ internal static partial class LanFirewall
     /// </summary>
     static int ProfileFor(Guid adapter)
     {
-        object manager = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")));
-        dynamic dynamicManager = manager;
-        IEnumerable connections = dynamicManager.GetNetworkConnections();
-        foreach (object item in connections)
+        dynamic manager = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")));
+        IEnumerable connections = manager.GetNetworkConnections();
+        foreach (INetworkConnection connection in connections)
         {
-            dynamic connection = item;
-            INetworkConnection networkConnection = (INetworkConnection)connection;
-            if (networkConnection.GetAdapterId() != adapter || !networkConnection.IsConnected()) continue;
-            object network = networkConnection.GetNetwork();
-            dynamic dynamicNetwork = network;
-            int category = dynamicNetwork.GetCategory();
+            if (connection.GetAdapterId() != adapter || !connection.IsConnected()) continue;
+            dynamic network = connection.GetNetwork();
+            int category = network.GetCategory();
             switch (category)
             {
                 case 1: return Private;
@@ -79,8 +73,8 @@ internal static partial class LanFirewall
         // This is the prefix of the private block the address falls in: 10/8, 172.16 to 172.31 as
         // /12 (240 keeps the top four bits of the second byte), or 192.168/16. Any other address
         // gives 0 and is rejected.
-        int myPrefix = requestedBytes[0] == 10 ? 8 : requestedBytes[0] == 172 && (requestedBytes[1] & 240) == 16 ? 12 : requestedBytes[0] == 192 && requestedBytes[1] == 168 ? 16 : 0;
-        if (myPrefix == 0) return null;
+        int prefix = requestedBytes[0] == 10 ? 8 : requestedBytes[0] == 172 && (requestedBytes[1] & 240) == 16 ? 12 : requestedBytes[0] == 192 && requestedBytes[1] == 168 ? 16 : 0;
+        if (prefix == 0) return null;
         string program = service == "airplay"
             ? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receiver", "AirView 悦投.exe"))
             : Application.ExecutablePath;
@@ -109,7 +103,7 @@ internal static partial class LanFirewall
                 // The mask must be at least as long as the block's prefix (for 192.168, bits >=
                 // 0xFFFF0000), at most /30, and contiguous. Only then is ~bits plus one a power of
                 // two, so for 0xFFFFFF00 the check is 0xFF & 0x100, which is 0.
-                if (bits < unchecked((uint)(-1 << (32 - myPrefix))) || bits > 4294967292u || (~bits & ~bits + 1) != 0) return null;
+                if (bits < unchecked((uint)(-1 << (32 - prefix))) || bits > 4294967292u || (~bits & ~bits + 1) != 0) return null;
                 byte[] network = requested.GetAddressBytes();
                 for (int i = 0; i < network.Length; i++) network[i] &= mask[i];
                 return new Scope
