@@ -104,17 +104,17 @@ internal sealed class PhoneHub : IDisposable
 
         public object Page(string requested)
         {
-            // count is the number of 50-item pages, at least 1: a queue of 120 gives (120 + 49) /
+            // pages is the number of 50-item pages, at least 1: a queue of 120 gives (120 + 49) /
             // 50 = 3 pages. A missing, invalid or out-of-range page falls back to the page holding
             // the current index, so index 73 gives page 1, offset 50 and items 50 to 99, and a
             // negative index is treated as 0.
-            int total = queue.Length, count = Math.Max(1, (total + 50 - 1) / 50), value;
-            if (!int.TryParse(requested, out value) || value < 0 || value >= count) value = Math.Max(0, index) / 50;
-            int first = value * 50;
+            int total = queue.Length, pages = Math.Max(1, (total + 50 - 1) / 50), page;
+            if (!int.TryParse(requested, out page) || page < 0 || page >= pages) page = Math.Max(0, index) / 50;
+            int first = page * 50;
             // In the result, count is the total number of queue items, and pages is the page
             // count.
             return new { title, index, paused, duration, position, speed, volume, deadline,
-                revision, count = total, pages = count, page = value, offset = first, queue = queue.Skip(first).Take(50).ToArray() };
+                revision, count = total, pages, page, offset = first, queue = queue.Skip(first).Take(50).ToArray() };
         }
     }
     private sealed class MobileMessage
@@ -258,7 +258,7 @@ internal sealed class PhoneHub : IDisposable
             this.local = local.GetAddressBytes();
             this.mask = mask.GetAddressBytes();
             host = address + ":" + Port;
-            name = string.IsNullOrWhiteSpace(displayName) ? "AirView 悦投" : displayName;
+            name = string.IsNullOrWhiteSpace(displayName) ? AirView.ProductTitle : displayName;
             // Exclusive use makes a second listener on the same port fail with a SocketException,
             // which the catch turns into the port-in-use message.
             TcpListener listener = new TcpListener(local, Port) { ExclusiveAddressUse = true };
@@ -364,7 +364,7 @@ internal sealed class PhoneHub : IDisposable
         {
             // The interim 100 Continue is sent only when the client asked for it.
             if (!Header("Expect").Equals("100-continue", StringComparison.OrdinalIgnoreCase)) return;
-            byte[] header = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+            byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
             Output.Write(header, 0, header.Length);
         }
         public void Begin(string status, string mime, long length, string extra)
@@ -374,7 +374,7 @@ internal sealed class PhoneHub : IDisposable
             Sent = true;
             // Every response closes the connection, so each connection carries one request; extra
             // must end with its own CRLF.
-            byte[] header = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + mime +
+            byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + mime +
                 "\r\nContent-Length: " + length + "\r\nConnection: close\r\nCache-Control: no-store\r\n" +
                 "Referrer-Policy: no-referrer\r\nX-Content-Type-Options: nosniff\r\n" +
                 "Content-Security-Policy: default-src 'self'; object-src 'none'; base-uri 'none'; frame-ancestors 'none'; form-action 'self'\r\n" +
@@ -400,7 +400,6 @@ internal sealed class PhoneHub : IDisposable
     /// </summary>
     private async void Accept(TcpListener listener)
     {
-        Func<byte, int, bool> zero = null;
         try
         {
             for (;;)
@@ -415,7 +414,7 @@ internal sealed class PhoneHub : IDisposable
                     remote = ((IPEndPoint)client.Client.RemoteEndPoint).Address.GetAddressBytes();
                     // Past 16 open connections, or from outside the subnet, the socket is closed
                     // without any response.
-                    if (connections.Count >= 16 || remote.Where(zero ?? (zero = (b, i) => ((b ^ local[i]) & mask[i]) != 0)).Any())
+                    if (connections.Count >= 16 || remote.Where((b, i) => ((b ^ local[i]) & mask[i]) != 0).Any())
                     {
                         client.Close();
                         continue;
@@ -461,7 +460,7 @@ internal sealed class PhoneHub : IDisposable
         {
             TcpListener old = server;
             server = null;
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
             old.Stop();
             Disconnect();
             foreach (TcpClient client in connections) client.Close();
