@@ -179,7 +179,7 @@ internal sealed class AirPlayReceiver : IDisposable {
         // the registered clients file.
         string auth = request.policy == "always" ? "-pw" : "-pin -reg clients.txt";
         string arguments = auth + " -key identity.pem -m " + Identity() + " -p 7100 -s 1920x1080 -fps 60 -nofreeze -vs d3d11videosink -as wasapisink" + (request.software ? " -avdec" : "");
-        var info = new ProcessStartInfo(Path.Combine(root, "AirView 悦投.exe"), arguments) { WorkingDirectory = profile, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+        var info = new ProcessStartInfo(Path.Combine(root, AirView.ReceiverFile), arguments) { WorkingDirectory = profile, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
         StringDictionary env = info.EnvironmentVariables;
         env["AIRVIEW_IPV4"] = address; env["AIRVIEW_NAME"] = name; env["AIRVIEW_PAIRED_ONLY"] = request.policy == "paired" ? "1" : "0";
         // PATH is narrowed to the receiver folder plus system folders, so the child loads its
@@ -202,7 +202,7 @@ internal sealed class AirPlayReceiver : IDisposable {
             // Paired-only mode needs an identity key and at least one client line that starts with
             // 43 base64 characters, then "=,". Otherwise no phone could ever connect.
             if (request.policy == "paired") { string clients = Path.Combine(profile, "clients.txt"); if (!File.Exists(clients) || !File.ReadLines(clients).Any(line => Regex.IsMatch(line, "^[A-Za-z0-9+/]{43}=,")) || !File.Exists(Path.Combine(profile, "identity.pem"))) { SetState("error", "本机还没有已配对设备，请先在「设置 → 投屏与隐私」选择「首次连接时验证」。"); return; } }
-            if (!File.Exists(Path.Combine(root, "AirView 悦投.exe"))) { SetState("error", "缺少 AirPlay 组件，请完整解压应用后重试。"); return; }
+            if (!File.Exists(Path.Combine(root, AirView.ReceiverFile))) { SetState("error", "缺少 AirPlay 组件，请完整解压应用后重试。"); return; }
             IPGlobalProperties network = IPGlobalProperties.GetIPGlobalProperties();
             // Fails early if the TCP control or stream port, or any UDP port from 7100 to 7102, is
             // already taken.

@@ -76,7 +76,7 @@ internal static partial class LanFirewall
         int prefix = requestedBytes[0] == 10 ? 8 : requestedBytes[0] == 172 && (requestedBytes[1] & 240) == 16 ? 12 : requestedBytes[0] == 192 && requestedBytes[1] == 168 ? 16 : 0;
         if (prefix == 0) return null;
         string program = service == "airplay"
-            ? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receiver", "AirView 悦投.exe"))
+            ? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "receiver", AirView.ReceiverFile))
             : Application.ExecutablePath;
         if (!File.Exists(program) || new DriveInfo(Path.GetPathRoot(program)).DriveType == DriveType.Network) return null;
         // Walks from the file up to the drive root, where GetDirectoryName returns null, and
