@@ -104,7 +104,7 @@ internal sealed class UpdateInstaller {
     /// The helper runs from the job folder, which holds manifest.json and package.zip and whose
     /// name is the job id.
     /// </summary>
-    readonly string job = System.Windows.Forms.Application.StartupPath;
+    readonly string job = Application.StartupPath;
     /// <summary>
     /// files lists staged relative paths in archive order. saved and replaced record only the moves
     /// that completed, so Rollback undoes exactly those.
@@ -207,7 +207,7 @@ internal sealed class UpdateInstaller {
         foreach (string file in files.OrderByDescending(f => Same.Equals(f, Player))) {
             string old = Path.Combine(root, file);
             if (File.Exists(old)) {
-                string backedUp = Path.Combine(backup, file); Move(old, backedUp); saved.Add(file);
+                Move(old, Path.Combine(backup, file)); saved.Add(file);
             }
         }
         // false sorts first, so the new player moves in last, after all its other files are
@@ -285,7 +285,7 @@ internal sealed class UpdateInstaller {
         } finally {
             // Before deleting, the working path must still equal the expected temporary folder and
             // contain no reparse point.
-            if (installer.work != null && !installer.keep) try { string temporary=Path.Combine(installer.root,".av-update-"+installer.id);Require(Same.Equals(Path.GetFullPath(installer.work),temporary));CheckPath(installer.work);Directory.Delete(installer.work,true); } catch { }
+            if (installer.work != null && !installer.keep) try { string temporary = Path.Combine(installer.root, ".av-update-" + installer.id); Require(Same.Equals(Path.GetFullPath(installer.work), temporary)); CheckPath(installer.work); Directory.Delete(installer.work, true); } catch { }
         }
     }
 }
