@@ -259,8 +259,7 @@ internal sealed class AirPlayReceiver : IDisposable {
                 var fields = parts[2].Split(new[] { ' ' }); int newWidth, newHeight;
                 // Expects "SIZE <w> <h>" with both values positive and at most 16384. Unchanged
                 // sizes do nothing, and new sizes re-arrange only when video is active.
-                if (fields.Length != 2 || !int.TryParse(fields[0], out newWidth) || !int.TryParse(fields[1], out newHeight) || newWidth < 1 || newHeight < 1 || newWidth > 16384) break;
-                if (newHeight > 16384) return;
+                if (fields.Length != 2 || !int.TryParse(fields[0], out newWidth) || !int.TryParse(fields[1], out newHeight) || newWidth < 1 || newHeight < 1 || newWidth > 16384 || newHeight > 16384) break;
                 if (width == newWidth && height == newHeight) return;
                 width = newWidth; height = newHeight; if (video) { Publish(); Arrange(false); }
                 break;
